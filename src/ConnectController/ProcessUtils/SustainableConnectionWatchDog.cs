@@ -77,6 +77,19 @@ namespace SebWindowsClient.ProcessUtils
         /// </summary>
         private void CheckSustainableConnectionTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
+            // The timer would swallow a failed tick unseen.
+            try
+            {
+                CheckSustainableConnections();
+            }
+            catch (Exception ex)
+            {
+                Logger.AddError("Sustainable-connection tick failed", null, ex);
+            }
+        }
+
+        private void CheckSustainableConnections()
+        {
             if (stopped)
             {
                 return;
@@ -396,7 +409,7 @@ namespace SebWindowsClient.ProcessUtils
             _etwHandlersRegistered = false;
             try
             {
-                using (var etwNewsession = new TraceEventSession(SEBSettings.traceEventSessionName, TraceEventSessionOptions.Create))
+                using (var etwNewsession = new TraceEventSession(SEBSettings.traceEventSessionName, null, TraceEventSessionOptions.Create))
                 {
                     Logger.AddInformation("Tracing with new session");
 

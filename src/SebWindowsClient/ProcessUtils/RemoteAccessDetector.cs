@@ -406,7 +406,7 @@ namespace SebWindowsClient.ProcessUtils
                 imageUnreadable++;
                 return null;
             }
-            if (classification.TrustClass == ImageTrustClass.SystemOs)
+            if (classification.TrustClass == ProcessTrustClass.MicrosoftSystem)
             {
                 excluded++;
                 return null;

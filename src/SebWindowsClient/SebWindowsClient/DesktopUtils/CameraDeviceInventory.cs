@@ -48,7 +48,7 @@ namespace SebWindowsClient.DesktopUtils
 		/// <summary>
 		/// Enumerators of software devices rather than hardware buses.
 		/// </summary>
-		private static readonly string[] VirtualEnumerators = { "ROOT", "SWD", "UMB" };
+		internal static readonly string[] VirtualEnumerators = { "ROOT", "SWD", "UMB" };
 
 		/// <summary>
 		/// Enumerate with a short cache.

@@ -6,14 +6,4 @@ namespace SebWindowsClient.ProcessUtils
 		NotMicrosoft,
 		Inconclusive
 	}
-
-	enum ProcessTrustClass
-	{
-		MicrosoftSystem,
-		TrustedPublisherInstalled,
-		SignedUserWritable,
-		UntrustedUserWritable,
-		UntrustedInstalled,
-		Unidentifiable
-	}
 }

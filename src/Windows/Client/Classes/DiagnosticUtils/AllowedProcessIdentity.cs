@@ -172,7 +172,7 @@ namespace SebWindowsClient.ProcessUtils
             return false;
         }
 
-        static string OwnImagePath
+        internal static string OwnImagePath
         {
             get
             {
