@@ -16,6 +16,13 @@ namespace SebWindowsClient.ProcessUtils
     /// </summary>
     internal class HighDataSendingProcessWatchDog
     {
+        private class Count
+        {
+            public string ProcessName;
+            public int ProcessId;
+            public long Bytes;
+        }
+
         private readonly Timer highDataTimer;
         private volatile bool stopped;
 
@@ -70,8 +77,8 @@ namespace SebWindowsClient.ProcessUtils
         /// <summary>One tick: takes the counts since the previous tick and acts on each non-zero one.</summary>
         internal void CheckDataTransferred()
         {
-            List<Tuple<string, int, long>> sent;
-            List<Tuple<string, int, long>> received;
+            List<Count> sent;
+            List<Count> received;
             lock (SustainableConnectionWatchDog.counterLock)
             {
                 sent = TakeCounts(SEBSettings.sentDataByProcessName, SEBSettings.sentDataByProcessIdAndName);
@@ -80,26 +87,26 @@ namespace SebWindowsClient.ProcessUtils
             Logger.AddVerbose(string.Format(
                 "High-data check: {0} process(es) sent and {1} received data since the previous check.", sent.Count, received.Count));
 
-            foreach (Tuple<string, int, long> count in sent)
+            foreach (Count count in sent)
             {
                 RecordNetworkActivity(count, "sent");
                 long limit = SEBSettings.suspiciousProcessDataTransferMinimumDataLimit;
-                long total = SEBSettings.recentSentDataByProcessName.AddOrUpdate(count.Item1, count.Item3, (name, bytes) => bytes + count.Item3);
-                if (total >= limit && total - count.Item3 < limit)
+                long total = SEBSettings.recentSentDataByProcessName.AddOrUpdate(count.ProcessName, count.Bytes, (name, bytes) => bytes + count.Bytes);
+                if (total >= limit && total - count.Bytes < limit)
                 {
-                    ReportHighDataSender(count.Item1, total);
+                    ReportHighDataSender(count.ProcessName, total);
                 }
             }
-            foreach (Tuple<string, int, long> count in received)
+            foreach (Count count in received)
             {
                 RecordNetworkActivity(count, "received");
             }
         }
 
-        /// <summary>Name, pid and bytes of each non-zero count, which is set back to 0. Caller holds counterLock.</summary>
-        private static List<Tuple<string, int, long>> TakeCounts(Dictionary<string, long> bytesByName, Dictionary<string, int> pidByName)
+        /// <summary>Each non-zero count, which is set back to 0. Caller holds counterLock.</summary>
+        private static List<Count> TakeCounts(Dictionary<string, long> bytesByName, Dictionary<string, int> pidByName)
         {
-            var counts = new List<Tuple<string, int, long>>();
+            var counts = new List<Count>();
             foreach (string name in bytesByName.Keys.ToList())
             {
                 long bytes = bytesByName[name];
@@ -112,18 +119,18 @@ namespace SebWindowsClient.ProcessUtils
                 {
                     pid = -1;
                 }
-                counts.Add(Tuple.Create(name, pid, bytes));
+                counts.Add(new Count { ProcessName = name, ProcessId = pid, Bytes = bytes });
                 bytesByName[name] = 0;
             }
             return counts;
         }
 
-        private static void RecordNetworkActivity(Tuple<string, int, long> count, string direction)
+        private static void RecordNetworkActivity(Count count, string direction)
         {
             Process process;
             try
             {
-                process = Process.GetProcessById(count.Item2);
+                process = Process.GetProcessById(count.ProcessId);
             }
             catch (ArgumentException)
             {
@@ -132,7 +139,7 @@ namespace SebWindowsClient.ProcessUtils
             }
             using (process)
             {
-                SuspiciousProcessMonitor.RecordNetworkActivity(process, count.Item1, count.Item3, direction);
+                SuspiciousProcessMonitor.RecordNetworkActivity(process, count.ProcessName, count.Bytes, direction);
             }
         }
 
