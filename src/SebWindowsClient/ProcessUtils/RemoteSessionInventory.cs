@@ -24,8 +24,7 @@ namespace SebWindowsClient.ProcessUtils
                     foreach (ManagementBaseObject adapter in adapters)
                     {
                         string pnpDeviceId = adapter["PNPDeviceID"] as string;
-                        int slash = string.IsNullOrEmpty(pnpDeviceId) ? -1 : pnpDeviceId.IndexOf('\\');
-                        string enumerator = slash > 0 ? pnpDeviceId.Substring(0, slash).ToUpperInvariant() : null;
+                        string enumerator = CameraDeviceInventory.EnumeratorOf(pnpDeviceId);
                         if (Array.IndexOf(CameraDeviceInventory.VirtualEnumerators, enumerator) < 0)
                         {
                             continue;

@@ -487,7 +487,7 @@ namespace SebWindowsClient.DesktopUtils
 			}
 		}
 
-		private static string EnumeratorOf(string pnpDeviceId)
+		internal static string EnumeratorOf(string pnpDeviceId)
 		{
 			if (string.IsNullOrWhiteSpace(pnpDeviceId))
 			{
