@@ -67,23 +67,30 @@ namespace SebWindowsClient.Tests
         [Fact]
         public void WatchdogStallIsReportedButAPauseIsNot()
         {
-            string watchdog = "TestWatchDog-" + Guid.NewGuid();
-            WatchdogHealthMonitor.ReportTickStart(watchdog, 20);
-            WatchdogHealthMonitor.ReportTickEnd(watchdog);
-            System.Threading.Thread.Sleep(100);
-            WatchdogHealthMonitor.ReportTickStart(watchdog, 20);
-            Assert.Equal(1, TestSupport.LogLinesContaining(watchdog + ": tick started"));
+            // One watchdog a check and a single wait that overshoots every threshold by far, while
+            // each step that must stay quiet finishes far inside its 300 ms interval; the log is read
+            // only when all ticks are done.
+            string id = "TestWatchDog-" + Guid.NewGuid();
+            string stalled = id + "-stalled", paused = id + "-paused", longTick = id + "-long";
+            WatchdogHealthMonitor.ReportTickStart(stalled, 300);
+            WatchdogHealthMonitor.ReportTickEnd(stalled);
+            WatchdogHealthMonitor.ReportTickStart(paused, 300);
+            WatchdogHealthMonitor.ReportTickEnd(paused);
+            WatchdogHealthMonitor.ReportPaused(paused, "test pause");
+            WatchdogHealthMonitor.ReportTickStart(longTick, 300);
 
-            WatchdogHealthMonitor.ReportTickEnd(watchdog);
-            WatchdogHealthMonitor.ReportPaused(watchdog, "test pause");
-            System.Threading.Thread.Sleep(100);
-            WatchdogHealthMonitor.ReportResumed(watchdog);
-            WatchdogHealthMonitor.ReportTickStart(watchdog, 20);
-            Assert.Equal(1, TestSupport.LogLinesContaining(watchdog + ": tick started"));
+            System.Threading.Thread.Sleep(2000);
 
-            System.Threading.Thread.Sleep(100);
-            WatchdogHealthMonitor.ReportTickEnd(watchdog);
-            Assert.Equal(1, TestSupport.LogLinesContaining(watchdog + ": tick ran"));
+            WatchdogHealthMonitor.ReportTickStart(stalled, 300);
+            WatchdogHealthMonitor.ReportTickEnd(stalled);
+            WatchdogHealthMonitor.ReportResumed(paused);
+            WatchdogHealthMonitor.ReportTickStart(paused, 300);
+            WatchdogHealthMonitor.ReportTickEnd(paused);
+            WatchdogHealthMonitor.ReportTickEnd(longTick);
+
+            Assert.Equal(1, TestSupport.LogLinesContaining(stalled + ": tick started"));
+            Assert.Equal(0, TestSupport.LogLinesContaining(paused + ": tick started"));
+            Assert.Equal(1, TestSupport.LogLinesContaining(longTick + ": tick ran"));
         }
     }
 }
