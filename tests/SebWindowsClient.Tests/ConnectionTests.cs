@@ -1,5 +1,7 @@
 using System;
 using System.Diagnostics;
+using System.IO;
+using System.Linq;
 using SebWindowsClient.ConfigurationUtils;
 using SebWindowsClient.ProcessUtils;
 using Xunit;
@@ -83,6 +85,34 @@ namespace SebWindowsClient.Tests
             {
                 SEBSettings.suspiciousProcessDataTransferMinimumDataLimit = limit;
                 Forget(name, pid);
+            }
+        }
+
+        [Fact]
+        public void NetstatSkipsWhiteListedRemoteAddresses()
+        {
+            int pid;
+            using (Process own = Process.GetCurrentProcess()) pid = own.Id;
+            string bin = Path.Combine(Path.GetTempPath(), "netstat" + Guid.NewGuid().ToString("N"));
+            string path = Environment.GetEnvironmentVariable("PATH");
+            try
+            {
+                Directory.CreateDirectory(bin);
+                string netstat = Path.Combine(bin, "netstat.exe");
+                File.WriteAllText(netstat, "#!/bin/sh\nprintf '  TCP    192.0.2.10:50001    203.0.113.5:443    ESTABLISHED    " + pid
+                    + "\\r\\n  TCP    192.0.2.10:50002    198.51.100.7:443    ESTABLISHED    " + pid + "\\r\\n'\n");
+                Process.Start("chmod", "+x " + netstat).WaitForExit();
+                Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + path);
+                SEBSettings.whiteListedIPAddresses.Add("203.0.113.5");
+
+                var ports = ListAllPorts.GetNetStatPorts().Where(port => port.processId == pid);
+                Assert.Equal("198.51.100.7", Assert.Single(ports).remoteAddress);
+            }
+            finally
+            {
+                SEBSettings.whiteListedIPAddresses.Remove("203.0.113.5");
+                Environment.SetEnvironmentVariable("PATH", path);
+                Directory.Delete(bin, true);
             }
         }
     }

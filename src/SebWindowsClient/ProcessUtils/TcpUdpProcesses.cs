@@ -506,7 +506,7 @@ namespace SebWindowsClient.ProcessUtils
                                     {
                                         process = tmp[1] == "UDP" ? LookupProcess(Convert.ToInt32(tmp[4])) : LookupProcess(Convert.ToInt32(tmp[5]));
                                     
-                                        if (!SEBSettings.whiteListedIPAddresses.Contains(remote_address.ToString()))
+                                        if (!SEBSettings.whiteListedIPAddresses.Contains(remote_address.Split(':')[0]))
                                         {
                                             if (SEBSettings.blockListedPorts == null || SEBSettings.blockListedPorts.Count <= 0 || SEBSettings.blockListedPorts.Contains(remoteAddress))
                                             {
