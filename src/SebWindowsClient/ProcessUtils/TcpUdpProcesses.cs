@@ -476,6 +476,7 @@ namespace SebWindowsClient.ProcessUtils
                     StreamReader stdError = p.StandardError;
 
                     string netstatContent = stdOutput.ReadToEnd() + stdError.ReadToEnd();
+                    p.WaitForExit();
                     string exitStatus = p.ExitCode.ToString();
 
                     //Get The Rows
