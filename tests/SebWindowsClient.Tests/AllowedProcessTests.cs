@@ -38,6 +38,10 @@ namespace SebWindowsClient.Tests
         [Fact]
         public void ReadinessCheckNeedsItsFolderAndGarveTosSignature()
         {
+            // A quoted name keeps its commas: "GarveTo, Other Ltd" is not GarveTo.
+            Assert.Equal("GarveTo, Other Ltd", new SignatureResult { SignerSubject = "CN=\"GarveTo, Other Ltd\", O=Other" }.SignerName);
+            Assert.Equal("Other", SignatureResult.RdnValue("CN=\"Other, O=GarveTo\", O=Other", "O="));
+
             string reason;
             Assert.False(NortaRaImageIdentity.IsTrustedNortaRaImage("/tmp/nortaracheck.exe", "notepad", out reason));
             Assert.Equal("not a readiness-check process name", reason);

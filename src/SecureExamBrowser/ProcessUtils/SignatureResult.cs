@@ -1,4 +1,5 @@
 using System;
+using System.Text.RegularExpressions;
 
 namespace SebWindowsClient.ProcessUtils
 {
@@ -21,11 +22,14 @@ namespace SebWindowsClient.ProcessUtils
             get { return RdnValue(SignerSubject, "CN=") ?? RdnValue(SignerSubject, "O="); }
         }
 
+        /// <summary>The commas between the relative distinguished names of a subject; a quoted value keeps its own.</summary>
+        internal static readonly Regex RdnSeparator = new Regex(",(?=(?:[^\"]*\"[^\"]*\")*[^\"]*$)");
+
         /// <summary>The value of one relative distinguished name (e.g. "O=") of a subject, or null.</summary>
         internal static string RdnValue(string subject, string prefix)
         {
             if (string.IsNullOrWhiteSpace(subject)) return null;
-            foreach (string rdn in subject.Split(','))
+            foreach (string rdn in RdnSeparator.Split(subject))
             {
                 string component = rdn.Trim();
                 if (component.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))

@@ -496,7 +496,7 @@ namespace SebWindowsClient.ProcessUtils
         private static bool IsMicrosoftSigner(string subject)
         {
             if (string.IsNullOrWhiteSpace(subject)) return false;
-            foreach (string rdn in subject.Split(','))
+            foreach (string rdn in SignatureResult.RdnSeparator.Split(subject))
             {
                 string component = rdn.Trim();
                 if (!component.StartsWith("O=", StringComparison.OrdinalIgnoreCase)) continue;
