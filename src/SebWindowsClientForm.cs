@@ -16,11 +16,11 @@ namespace SebWindowsClient
         /// Tells the candidate that a process sends data over the network during the exam. Called from
         /// a watchdog thread, so it passes itself to the window's thread.
         /// </summary>
-        public void SustaibaleIpConnectionDelegateCallBackMethod(string processName)
+        public void SustainableIpConnectionDelegateCallBackMethod(string processName)
         {
             if (IsHandleCreated && InvokeRequired)
             {
-                BeginInvoke(new Action<string>(SustaibaleIpConnectionDelegateCallBackMethod), processName);
+                BeginInvoke(new Action<string>(SustainableIpConnectionDelegateCallBackMethod), processName);
                 return;
             }
             Logger.AddWarning("Told the candidate to close '" + processName + "', which sends data over the network during the exam.");

@@ -157,7 +157,7 @@ namespace SebWindowsClient.ProcessUtils
             SebWindowsClientForm form = SEBClientInfo.SebWindowsClientForm;
             if (form != null)
             {
-                form.SustaibaleIpConnectionDelegateCallBackMethod(processName);
+                form.SustainableIpConnectionDelegateCallBackMethod(processName);
             }
         }
     }

@@ -290,7 +290,7 @@ namespace SebWindowsClient.ProcessUtils
 
         public void sustainableIpConnectionFoundEvent(SustainableConnectionDelegateClass obj) { //delegate method connection found event
            
-            SEBClientInfo.SebWindowsClientForm.SustaibaleIpConnectionDelegateCallBackMethod(obj.ProcessName);
+            SEBClientInfo.SebWindowsClientForm.SustainableIpConnectionDelegateCallBackMethod(obj.ProcessName);
         }
 
 
