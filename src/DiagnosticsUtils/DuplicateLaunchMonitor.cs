@@ -69,13 +69,13 @@ namespace SebWindowsClient.DiagnosticsUtils
         /// </summary>
         /// <returns>True when a notice should be shown; false when this repeat was suppressed
         /// (still counted, just not shown).</returns>
-        internal static bool ShouldShowNotice(string hsebArg)
+        internal static bool ShouldShowNotice(string sebArg)
         {
             lock (Gate)
             {
                 _attempts++;
                 long now = Uptime.ElapsedMilliseconds;
-                bool repeat = string.Equals(_lastNoticeArg, hsebArg, StringComparison.OrdinalIgnoreCase);
+                bool repeat = string.Equals(_lastNoticeArg, sebArg, StringComparison.OrdinalIgnoreCase);
                 bool recent = _lastNoticeAtMs >= 0 && now - _lastNoticeAtMs < NoticeCooldownSeconds * 1000L;
 
                 if (repeat && recent)
@@ -88,7 +88,7 @@ namespace SebWindowsClient.DiagnosticsUtils
                     return false;
                 }
 
-                _lastNoticeArg = hsebArg;
+                _lastNoticeArg = sebArg;
                 _lastNoticeAtMs = now;
                 Logger.AddInformation(
                     string.Format("Duplicate SEB launch #{0} - showing the already-running notice to the candidate.",
