@@ -220,33 +220,33 @@ namespace SebWindowsClient.ProcessUtils
                         continue;
                 }
 
-                Process process2 = null;
+                Process process = null;
 
-                if (TryGetProcessById(tcpRow.ProcessId, out process2))
+                if (TryGetProcessById(tcpRow.ProcessId, out process))
                 {
-                    process_name = process2.ProcessName;
+                    process_name = process.ProcessName;
 
                     if (process_name == null)
                     {
-                        process_name = GetExecutableProcessName(process2);
+                        process_name = GetExecutableProcessName(process);
                     }
 
-                    process_path = ProcessExecutablePath(process2);
+                    process_path = ProcessExecutablePath(process);
 
 
                     if (!SEBSettings.whiteListedProcess.Contains(process_name.ToLower()) 
-                        && !SEBSettings.prohibitedProcessesDefaultStrict.Contains(process2.ProcessName)
-                        && !SEBSettings.prohibitedProcessesDefaultStrict.Contains(process2.ProcessName.ToLower())
+                        && !SEBSettings.prohibitedProcessesDefaultStrict.Contains(process.ProcessName)
+                        && !SEBSettings.prohibitedProcessesDefaultStrict.Contains(process.ProcessName.ToLower())
                         && !tcpRow.RemoteEndPoint.Address.ToString().Contains("127.0.0.1")
                         && !tcpRow.LocalEndPoint.Address.ToString().Contains("127.0.0.1")
                         && !string.IsNullOrEmpty(process_name)
                         && !SEBSettings.sustainedProcessNames.Contains(process_name))
                     {
 
-                        if (!SEBSettings.sustainedProcessIds.Contains(process2.Id))
+                        if (!SEBSettings.sustainedProcessIds.Contains(process.Id))
                         {
-                            SEBSettings.sustainedProcessIds.Add(process2.Id);
-                            SEBSettings.highDataProcessNames.Add(process2.Id, process_name);
+                            SEBSettings.sustainedProcessIds.Add(process.Id);
+                            SEBSettings.highDataProcessNames.Add(process.Id, process_name);
                             SEBSettings.highDataProcessPaths.Add(process_name.ToLower(), process_path);
                         }
 
@@ -364,7 +364,7 @@ namespace SebWindowsClient.ProcessUtils
 
         public IEnumerator<TcpRow> GetEnumerator()
         {
-            return ((IEnumerable<TcpRow>)tcpRows).GetEnumerator();
+            return tcpRows.GetEnumerator();
         }
 
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
@@ -477,7 +477,6 @@ namespace SebWindowsClient.ProcessUtils
 
                     string netstatContent = stdOutput.ReadToEnd() + stdError.ReadToEnd();
                     p.WaitForExit();
-                    string exitStatus = p.ExitCode.ToString();
 
                     //Get The Rows
                     string[] netstatrows = Regex.Split(netstatContent, "\r\n");
@@ -485,41 +484,41 @@ namespace SebWindowsClient.ProcessUtils
                     List<string> processnames = new List<string>();
                     foreach (string netstatrow in netstatrows)
                     {
-                        string[] tmp = Regex.Split(netstatrow, @"\s+");
-                        string remoteAddress = "";
+                        string[] columns = Regex.Split(netstatrow, @"\s+");
+                        string remotePort = "";
                         //there are process with 4 clumns
                         //the array will have the exact row addresses
                         //this check should make shure the loop is skipped on processes that we cant read / we dont care about.
-                        Logger.AddVerbose("netstat process row data:  " + String.Join(",", tmp));
-                        if (tmp.Length > 4)
+                        Logger.AddVerbose("netstat process row data:  " + String.Join(",", columns));
+                        if (columns.Length > 4)
                         {
-                            if (tmp[1].Equals("UDP") || tmp[1].Equals("TCP"))
+                            if (columns[1].Equals("UDP") || columns[1].Equals("TCP"))
                             {
                                 int pid;
-                                var local_address = Regex.Replace(tmp[2], @"\[(.*?)\]", "1.1.1.1");
-                                var remote_address = Regex.Replace(tmp[3], @"\[(.*?)\]", "1.1.1.1");
-                                remoteAddress = remote_address.Split(':')[1];
+                                var local_address = Regex.Replace(columns[2], @"\[(.*?)\]", "1.1.1.1");
+                                var remote_address = Regex.Replace(columns[3], @"\[(.*?)\]", "1.1.1.1");
+                                remotePort = remote_address.Split(':')[1];
                                 //check destination address is /localhost 
                                 if (!remote_address.Contains("127.0.0.1") && !local_address.Contains("127.0.0.1"))
                                 {
-                                    pid = tmp[1] == "UDP" ? Convert.ToInt32(tmp[4]) : Convert.ToInt32(tmp[5]);
+                                    pid = columns[1] == "UDP" ? Convert.ToInt32(columns[4]) : Convert.ToInt32(columns[5]);
                                     if (pid !=0)
                                     {
-                                        process = tmp[1] == "UDP" ? LookupProcess(Convert.ToInt32(tmp[4])) : LookupProcess(Convert.ToInt32(tmp[5]));
+                                        process = columns[1] == "UDP" ? LookupProcess(Convert.ToInt32(columns[4])) : LookupProcess(Convert.ToInt32(columns[5]));
                                     
                                         if (!SEBSettings.whiteListedIPAddresses.Contains(remote_address.Split(':')[0]))
                                         {
-                                            if (SEBSettings.blockListedPorts == null || SEBSettings.blockListedPorts.Count <= 0 || SEBSettings.blockListedPorts.Contains(remoteAddress))
+                                            if (SEBSettings.blockListedPorts == null || SEBSettings.blockListedPorts.Count <= 0 || SEBSettings.blockListedPorts.Contains(remotePort))
                                             {
                                                 if (!SEBSettings.whiteListedProcess.Contains(process.ToLowerInvariant()) && !SEBSettings.prohibitedProcessesDefaultStrict.Contains(process.ToLower()) && !SEBSettings.prohibitedProcessesDefaultStrict.Contains(process) && !processnames.Contains(process))
                                                 {
                                                     processnames.Add(process);
                                                     Ports.Add(new Port
                                                     {
-                                                        protocol = (local_address.Contains("1.1.1.1") ? string.Format("{0}v6", tmp[1]) : string.Format("{0}v4", tmp[1])),
+                                                        protocol = (local_address.Contains("1.1.1.1") ? string.Format("{0}v6", columns[1]) : string.Format("{0}v4", columns[1])),
                                                         port_number = local_address.Split(':')[1],
                                                         remoteAddress = remote_address.Split(':')[0],
-                                                        process_name = (tmp[1] == "UDP" ? LookupProcess(Convert.ToInt32(tmp[4])) : LookupProcess(Convert.ToInt32(tmp[5]))),
+                                                        process_name = (columns[1] == "UDP" ? LookupProcess(Convert.ToInt32(columns[4])) : LookupProcess(Convert.ToInt32(columns[5]))),
                                                         processId = pid
                                                     });
                                                 }
