@@ -461,9 +461,9 @@ namespace SebWindowsClient.ProcessUtils
             }
             else
             {
-                bool injects = capabilities.Has("input-injection");
-                bool captures = capabilities.Has("screen-capture");
-                bool attaches = capabilities.Has("desktop-attach");
+                bool injects = capabilities.Has(ImageCapabilityInspector.CapabilityInputInjection);
+                bool captures = capabilities.Has(ImageCapabilityInspector.CapabilityScreenCapture);
+                bool attaches = capabilities.Has(ImageCapabilityInspector.CapabilityDesktopAttach);
                 bool capturesOrAttaches = captures || attaches;
 
                 if (injects && capturesOrAttaches)
