@@ -40,8 +40,8 @@ namespace SebWindowsClient.ProcessUtils
                     return IsOwnImage(process);
 
                 // readiness-check helpers
-                case "nortarabootstrap":
-                case "nortaracheck":
+                case NortaRaActivity.BootstrapProcessName:
+                case NortaRaActivity.CheckerProcessName:
                     return IsReadinessCheckHelper(process, processNameLower);
 
                 default:

@@ -38,8 +38,8 @@ namespace SebWindowsClient.ProcessUtils
             reason = null;
             if (string.IsNullOrWhiteSpace(imagePath)) { reason = "image path unreadable"; return false; }
 
-            bool isBootstrapper = processNameLower == "nortarabootstrap";
-            bool isChecker = processNameLower == "nortaracheck";
+            bool isBootstrapper = processNameLower == NortaRaActivity.BootstrapProcessName;
+            bool isChecker = processNameLower == NortaRaActivity.CheckerProcessName;
             if (!isBootstrapper && !isChecker) { reason = "not a readiness-check process name"; return false; }
 
             string fullPath;
