@@ -194,8 +194,7 @@ namespace SebWindowsClient.ProcessUtils
             try
             {
                 FileInfo info = new FileInfo(fullPath);
-                DateTime lastWriteUtc = info.LastWriteTimeUtc;
-                writeTicks = lastWriteUtc.Ticks;
+                writeTicks = info.LastWriteTimeUtc.Ticks;
                 length = info.Length;
             }
             catch

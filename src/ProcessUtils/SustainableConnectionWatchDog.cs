@@ -102,8 +102,6 @@ namespace SebWindowsClient.ProcessUtils
             }
             SEBSettings.sustainableExecutionNo = SEBSettings.sustainableExecutionNo + 1; //count the number of times connectin
 
-            List<String> prohibitedProcessPorts = new List<string>();
-
             if (SEBSettings.whiteListedIPAddresses == null) {
                 SEBSettings.whiteListedIPAddresses = new List<string>();
             }

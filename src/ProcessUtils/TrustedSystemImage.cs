@@ -205,8 +205,7 @@ namespace SebWindowsClient.ProcessUtils
             try
             {
                 FileInfo fileInfo = new FileInfo(fullPath);
-                DateTime lastWriteTime = fileInfo.LastWriteTimeUtc;
-                writeTicks = lastWriteTime.Ticks;
+                writeTicks = fileInfo.LastWriteTimeUtc.Ticks;
                 length = fileInfo.Length;
             }
             catch
@@ -226,9 +225,8 @@ namespace SebWindowsClient.ProcessUtils
                 }
             }
 
-            bool trusted;
             SignatureVerdict verdict = VerifyMicrosoftSignature(fullPath);
-            trusted = verdict != SignatureVerdict.NotMicrosoft;
+            bool trusted = verdict != SignatureVerdict.NotMicrosoft;
 
             if (!trusted)
             {
@@ -481,9 +479,7 @@ namespace SebWindowsClient.ProcessUtils
         {
             try
             {
-                X509Certificate cert = X509Certificate.CreateFromSignedFile(filePath);
-                X509Certificate2 cert2 = new X509Certificate2(cert);
-                return cert2.Subject;
+                return new X509Certificate2(X509Certificate.CreateFromSignedFile(filePath)).Subject;
             }
             catch
             {
