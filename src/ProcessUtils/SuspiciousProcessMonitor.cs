@@ -156,11 +156,6 @@ namespace SebWindowsClient.ProcessUtils
 		///  * Unidentifiable - the image could not be read, so no evidence backs an accusation;
 		///  * signed &amp; trusted - unless `allowTrusted` is set.
 		/// </summary>
-		private static bool IsWorthReporting(ProcessClassification classification)
-		{
-			return IsWorthReporting(classification, false);
-		}
-
 		private static bool IsWorthReporting(ProcessClassification classification, bool allowTrusted)
 		{
 			if (classification == null || IsExamBrowserImage(classification))
