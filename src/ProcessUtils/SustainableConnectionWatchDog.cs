@@ -267,7 +267,7 @@ namespace SebWindowsClient.ProcessUtils
                     else
                     {
                         // Timeout: log but don't update cache (keep previous)
-                        Logger.AddInformation($"Netstat execution timeout (3s), using previous cache with {cachedNetstatPorts.Count} ports");
+                        Logger.AddInformation($"Netstat execution timeout ({NETSTAT_EXECUTION_TIMEOUT_MS / 1000}s), using previous cache with {cachedNetstatPorts.Count} ports");
                     }
                 }
                 catch (Exception ex)
